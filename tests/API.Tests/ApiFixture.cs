@@ -1,0 +1,74 @@
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using DataAccess;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.EntityFrameworkCore;
+
+namespace API.Tests;
+
+public class ApiFixture : WebApplicationFactory<Program>
+{
+    private const string Db = "Host=localhost;Port=5432;Database=emailcampaign_test;Username=postgres;Password=postgres";
+    private static readonly HttpClient MailDev = new() { BaseAddress = new Uri("http://127.0.0.1:1080") };
+
+    public ApiFixture()
+    {
+        using var db = new AppDbContext(new DbContextOptionsBuilder<AppDbContext>().UseNpgsql(Db).Options);
+        db.Database.EnsureDeleted();
+    }
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseSetting("ConnectionStrings:DefaultConnection", Db);
+
+    /// Waits for the mail with this subject to reach maildev and returns its HTML.
+    public async Task<string> Mail(string to, string subject, int count = 1)
+    {
+        for (var i = 0; i < 60; i++)
+        {
+            var mails = (await MailDev.GetFromJsonAsync<JsonElement>("/email")).EnumerateArray()
+                .Where(x => x.GetProperty("subject").GetString() == subject && x.GetProperty("to")[0].GetProperty("address").GetString() == to).ToList();
+            if (mails.Count >= count) return mails[count - 1].GetProperty("html").GetString()!;
+            await Task.Delay(500);
+        }
+        throw new TimeoutException($"No mail '{subject}' to {to}");
+    }
+
+    public static string Link(string html, string key = "token") => Uri.UnescapeDataString(Regex.Match(html, key + "=([^\"&]+)").Groups[1].Value);
+
+    public static string NewEmail() => $"u{Guid.NewGuid():N}@example.com";
+
+    public async Task<JsonElement> Login(string email, string password)
+    {
+        var res = await CreateClient().PostAsJsonAsync("/api/auth/login", new { email, password });
+        return (await res.Json()).GetProperty("data");
+    }
+
+    public HttpClient Client(string accessToken)
+    {
+        var client = CreateClient();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
+        return client;
+    }
+
+    /// Registers an organization, verifies it through the mailed link and returns the admin's client.
+    public async Task<(HttpClient Client, string Email)> Admin()
+    {
+        var email = NewEmail();
+        await CreateClient().PostAsJsonAsync("/api/auth/register", new { firstName = "Ann", lastName = "Admin", email, password = "Passw0rd!", organizationName = "Acme" });
+        await CreateClient().PutAsJsonAsync("/api/auth/verify-account", new { token = Link(await Mail(email, "Email Confirmation")) });
+        var login = await Login(email, "Passw0rd!");
+        return (Client(login.GetProperty("data").GetProperty("accessToken").GetString()!), email);
+    }
+}
+
+public static class HttpExtensions
+{
+    public static async Task<JsonElement> Json(this HttpResponseMessage response) => await response.Content.ReadFromJsonAsync<JsonElement>();
+
+    public static async Task<JsonElement> Data(this Task<HttpResponseMessage> response) => (await (await response).Json()).GetProperty("data");
+}
+
+[CollectionDefinition("api")]
+public class ApiCollection : ICollectionFixture<ApiFixture> { }
