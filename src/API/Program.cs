@@ -1,6 +1,7 @@
 using System.Text.Json.Serialization;
 using API.Controllers;
 using DataAccess;
+using DataAccess.Repository.Workspace;
 using Hangfire;
 using Hangfire.PostgreSql;
 using Infrastructure.Services.Contract;
@@ -68,6 +69,9 @@ services.AddScoped<IAuthTokenService, AuthTokenService>();
 services.AddScoped<IEmailService, EmailService>();
 services.AddScoped<IRoleService, RoleService>();
 services.AddScoped<IUserService, UserService>();
+services.AddScoped<WorkspaceRepository>();
+services.AddScoped<IWorkspaceService, WorkspaceService>();
+services.AddScoped<ITeamService, TeamService>();
 
 var app = builder.Build();
 using (var scope = app.Services.CreateScope())

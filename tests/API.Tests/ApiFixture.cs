@@ -61,6 +61,29 @@ public class ApiFixture : WebApplicationFactory<Program>
         var login = await Login(email, "Passw0rd!");
         return (Client(login.GetProperty("data").GetProperty("accessToken").GetString()!), email);
     }
+
+    /// Adds a workspace and verifies it with the mailed code.
+    public async Task<long> Workspace(HttpClient client, string email)
+    {
+        var id = (await client.PostAsJsonAsync("/api/workspace", new { name = "Sales", email }).Data()).GetProperty("id").GetInt64();
+        var code = Regex.Match(await Mail(email, "Workspace Email Confirmation"), @"\d{6}").Value;
+        await client.PatchAsJsonAsync($"/api/workspace/verify-email/{id}", new { code, name = "Sales" });
+        return id;
+    }
+
+    /// Invites a member with a new role; the member sets a password from the mailed link and logs in.
+    public async Task<(HttpClient Client, string Id, string Email)> Member(HttpClient admin)
+    {
+        var email = NewEmail();
+        await admin.PostAsJsonAsync("/api/roles", new { name = email, roleAccess = new[] { new { module = "Contact", isView = true } } });
+        var roleId = (await admin.GetAsync($"/api/roles?searchTerm={email}").Data()).GetProperty("items")[0].GetProperty("id").GetString();
+        await admin.PostAsJsonAsync("/api/team", new { firstName = "Bob", lastName = "Lee", email, roleId });
+        var res = await CreateClient().PostAsJsonAsync("/api/auth/set-password", new { token = Link(await Mail(email, "Email Confirmation")), password = "Passw0rd!" });
+        Assert.Equal(System.Net.HttpStatusCode.OK, res.StatusCode);
+        var token = (await Login(email, "Passw0rd!")).GetProperty("data").GetProperty("accessToken").GetString()!;
+        var id = new System.IdentityModel.Tokens.Jwt.JwtSecurityTokenHandler().ReadJwtToken(token).Claims.First(x => x.Type.EndsWith("nameidentifier")).Value;
+        return (Client(token), id, email);
+    }
 }
 
 public static class HttpExtensions

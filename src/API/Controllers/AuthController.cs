@@ -412,7 +412,7 @@ public class AuthController : BaseController
             return BadRequest(new ResponseModel(400, new { message = ResponseText.UserNotFound  }));
         }
 
-        if (user.Status != UserStatus.Inactive)
+        if (user.Status != UserStatus.InvitationPending)
         {
             return BadRequest(new ResponseModel(400, new { message = $"Your account has been {user.Status}" }));
         }

@@ -13,8 +13,6 @@ namespace DataAccess.Repository.Workspace
         public bool EmailExists(Guid tenantId, string email, long exceptId) =>
             db.Workspaces.Any(x => x.TenantId == tenantId && x.Id != exceptId && x.Email.ToLower() == email.ToLower());
 
-        public List<string> GetMemberWorkspaceIds(string userId) => db.WorkspaceMembers.Where(x => x.UserId == userId).Select(x => x.WorkspaceId.ToString()).ToList();
-
         public void Add(WorkspaceEntity workspace) => db.Workspaces.Add(workspace);
 
         public void Remove(WorkspaceEntity workspace) => db.Workspaces.Remove(workspace);

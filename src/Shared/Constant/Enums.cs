@@ -1,6 +1,6 @@
 namespace Shared.Constant.Enums
 {
-    public enum UserStatus { Active, Inactive, InvitationPending }
+    public enum UserStatus { Active = 1, Inactive, InvitationPending }
     public enum AuthType { Default, Google }
     public enum CampaignStatus { Active, DeActive }
 }
