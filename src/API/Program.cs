@@ -72,6 +72,9 @@ services.AddScoped<IUserService, UserService>();
 services.AddScoped<WorkspaceRepository>();
 services.AddScoped<IWorkspaceService, WorkspaceService>();
 services.AddScoped<ITeamService, TeamService>();
+services.AddScoped<IContactService, ContactService>();
+services.AddScoped<ICustomFieldService, CustomFieldService>();
+services.AddScoped<IConfigurationService, ConfigurationService>();
 
 var app = builder.Build();
 using (var scope = app.Services.CreateScope())

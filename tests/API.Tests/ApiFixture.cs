@@ -6,6 +6,8 @@ using DataAccess;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 
 namespace API.Tests;
 
@@ -21,6 +23,14 @@ public class ApiFixture : WebApplicationFactory<Program>
     }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseSetting("ConnectionStrings:DefaultConnection", Db);
+
+    /// The API runs from its own folder, as the README starts it (the sample download reads the current directory).
+    protected override IHost CreateHost(IHostBuilder builder)
+    {
+        var host = base.CreateHost(builder);
+        Directory.SetCurrentDirectory(host.Services.GetRequiredService<IHostEnvironment>().ContentRootPath);
+        return host;
+    }
 
     /// Waits for the mail with this subject to reach maildev and returns its HTML.
     public async Task<string> Mail(string to, string subject, int count = 1)
