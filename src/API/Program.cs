@@ -75,6 +75,8 @@ services.AddScoped<ITeamService, TeamService>();
 services.AddScoped<IContactService, ContactService>();
 services.AddScoped<ICustomFieldService, CustomFieldService>();
 services.AddScoped<IConfigurationService, ConfigurationService>();
+services.AddScoped<ITemplateService, TemplateService>();
+services.AddScoped<IWorkFlowService, WorkFlowService>();
 
 var app = builder.Build();
 using (var scope = app.Services.CreateScope())

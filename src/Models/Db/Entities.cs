@@ -197,6 +197,7 @@ namespace Models.Db.Templates
         public long WorkflowId { get; set; }
         public long TemplateId { get; set; }
         public long? ParentNodeId { get; set; }
+        public WorkflowNode? ParentNode { get; set; }
         public long? ReplyTypeId { get; set; }
     }
 }
