@@ -77,6 +77,7 @@ services.AddScoped<ICustomFieldService, CustomFieldService>();
 services.AddScoped<IConfigurationService, ConfigurationService>();
 services.AddScoped<ITemplateService, TemplateService>();
 services.AddScoped<IWorkFlowService, WorkFlowService>();
+services.AddScoped<IGoogleCloudStorageService, GoogleCloudStorageService>();
 
 var app = builder.Build();
 using (var scope = app.Services.CreateScope())

@@ -66,7 +66,7 @@ namespace API.Controllers
         }
 
         [HttpPost("image")]
-        public async Task<object> UpdateImage(ProfileImgVM vm)
+        public async Task<object> UpdateImage([FromForm] ProfileImgVM vm)
         {
             if (vm.Photo == null)
             {
