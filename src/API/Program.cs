@@ -78,6 +78,9 @@ services.AddScoped<IConfigurationService, ConfigurationService>();
 services.AddScoped<ITemplateService, TemplateService>();
 services.AddScoped<IWorkFlowService, WorkFlowService>();
 services.AddScoped<IGoogleCloudStorageService, GoogleCloudStorageService>();
+services.AddScoped<ICampaignService, CampaignService>();
+services.AddScoped<ICampaignAutomatedService, CampaignAutomatedService>();
+services.AddScoped<IRenderViewService, RenderViewService>();
 
 var app = builder.Build();
 using (var scope = app.Services.CreateScope())

@@ -2,10 +2,8 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using DataAccess;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 
@@ -15,12 +13,6 @@ public class ApiFixture : WebApplicationFactory<Program>
 {
     private const string Db = "Host=localhost;Port=5432;Database=emailcampaign_test;Username=postgres;Password=postgres";
     private static readonly HttpClient MailDev = new() { BaseAddress = new Uri("http://127.0.0.1:1080") };
-
-    public ApiFixture()
-    {
-        using var db = new AppDbContext(new DbContextOptionsBuilder<AppDbContext>().UseNpgsql(Db).Options);
-        db.Database.EnsureDeleted();
-    }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseSetting("ConnectionStrings:DefaultConnection", Db);
 

@@ -34,6 +34,7 @@ public class TeamWorkspaceTests(ApiFixture api)
         var email = ApiFixture.NewEmail();
         var id = (await client.PostAsJsonAsync("/api/workspace", new { name = "Ops", email }).Data()).GetProperty("id").GetInt64();
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/workspace", new { name = "Other", email })).StatusCode);
+        await api.Mail(email, "Workspace Email Confirmation");
         Assert.Equal(HttpStatusCode.OK, (await client.PatchAsync($"/api/workspace/resend-email-verification/{id}", null)).StatusCode);
         var code = Regex.Match(await api.Mail(email, "Workspace Email Confirmation", 2), @"\d{6}").Value;
 

@@ -104,7 +104,7 @@ namespace API.Controllers
                                     },
                                     Subject = data.EmailSubject,
                                 }),
-                                reminderDate
+                                reminderTime
                             );
 
                             CampaignReminderBackgroundJob responsedata = new CampaignReminderBackgroundJob
