@@ -99,8 +99,7 @@ public class AccountTests(ApiFixture api)
         var id = page.GetProperty("items")[0].GetProperty("id").GetString();
         Assert.Equal(HttpStatusCode.OK, (await client.PutAsJsonAsync($"/api/roles/{id}", role with { name = "Writer" })).StatusCode);
         Assert.Equal("Writer", (await client.GetAsync("/api/roles/ddl").Data())[0].GetProperty("name").GetString());
-        var delete = new HttpRequestMessage(HttpMethod.Delete, "/api/roles") { Content = JsonContent.Create(new[] { id }) };
-        Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(delete)).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await client.DeleteAsJsonAsync("/api/roles", new[] { id })).StatusCode);
         Assert.Equal(0, (await client.GetAsync("/api/roles/ddl").Data()).GetArrayLength());
     }
 

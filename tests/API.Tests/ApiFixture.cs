@@ -92,6 +92,9 @@ public static class HttpExtensions
 {
     public static async Task<JsonElement> Json(this HttpResponseMessage response) => await response.Content.ReadFromJsonAsync<JsonElement>();
 
+    public static Task<HttpResponseMessage> DeleteAsJsonAsync(this HttpClient client, string url, object body) =>
+        client.SendAsync(new HttpRequestMessage(HttpMethod.Delete, url) { Content = JsonContent.Create(body) });
+
     public static async Task<JsonElement> Data(this Task<HttpResponseMessage> response) => (await (await response).Json()).GetProperty("data");
 }
 

@@ -65,9 +65,9 @@ public class CampaignTests(ApiFixture api)
         Assert.Equal(group, saved.GetProperty("groupIds")[0].GetInt64());
         await client.PutAsync($"/api/Campaign/1/{id}/active/false", null);
         Assert.False((await client.GetAsync($"/api/Campaign/{id}").Data()).GetProperty("isActive").GetBoolean());
-        await client.SendAsync(new HttpRequestMessage(HttpMethod.Delete, "/api/Campaign/1") { Content = JsonContent.Create(new[] { id }) });
+        await client.DeleteAsJsonAsync("/api/Campaign/1", new[] { id });
         Assert.Equal(0, (await client.GetAsync("/api/Campaign/all/1").Data()).GetProperty("totalCount").GetInt32());
-        Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(new HttpRequestMessage(HttpMethod.Delete, "/api/Campaign/category/1") { Content = JsonContent.Create(new[] { category }) })).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await client.DeleteAsJsonAsync("/api/Campaign/category/1", new[] { category })).StatusCode);
     }
 
     [Fact]

@@ -7,8 +7,6 @@ namespace API.Tests;
 [Collection("api")]
 public class ContactTests(ApiFixture api)
 {
-    private static HttpRequestMessage Delete(string url, object body) => new(HttpMethod.Delete, url) { Content = JsonContent.Create(body) };
-
     private static async Task<long> AddContact(HttpClient client, string email, string phone) =>
         (await client.PostAsJsonAsync("/api/contact", new { workspaceId = 1, firstName = "Carl", lastName = email, email, phoneNumber = phone }).Data()).GetInt64();
 
@@ -25,15 +23,15 @@ public class ContactTests(ApiFixture api)
         Assert.Equal("a@example.com", (await client.GetAsync($"/api/contact/group/{groupId}").Data()).GetProperty("contacts")[0].GetProperty("email").GetString());
         Assert.Single((await client.GetAsync("/api/contact/group/ddl/1?groupWithMembers=true").Data()).EnumerateArray());
         Assert.Equal(2, (await client.GetAsync("/api/contact/group/ddl/1").Data()).GetArrayLength());
-        Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(Delete("/api/contact/remove/group", new { groupId, contactIds = new[] { contactId } }))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await client.DeleteAsJsonAsync("/api/contact/remove/group", new { groupId, contactIds = new[] { contactId } })).StatusCode);
         Assert.Equal(0, (await client.GetAsync("/api/contact/group/ddl/1?groupWithMembers=true").Data()).GetArrayLength());
 
         Assert.Equal(HttpStatusCode.OK, (await client.PutAsJsonAsync($"/api/contact/group/{groupId}", new { workspaceId = 1, name = "Gold" })).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await client.PutAsync($"/api/contact/{groupId}/1/active/false", null)).StatusCode);
         var page = await client.GetAsync("/api/contact/group/all/1?searchTerm=gold").Data();
         Assert.False(page.GetProperty("items")[0].GetProperty("isActive").GetBoolean());
-        Assert.Equal(HttpStatusCode.BadRequest, (await client.SendAsync(Delete("/api/contact/group/1", Array.Empty<long>()))).StatusCode);
-        await client.SendAsync(Delete("/api/contact/group/1", new[] { groupId }));
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.DeleteAsJsonAsync("/api/contact/group/1", Array.Empty<long>())).StatusCode);
+        await client.DeleteAsJsonAsync("/api/contact/group/1", new[] { groupId });
         Assert.Equal(1, (await client.GetAsync("/api/contact/group/all/1").Data()).GetProperty("totalCount").GetInt32());
     }
 
@@ -51,7 +49,7 @@ public class ContactTests(ApiFixture api)
         Assert.Equal(1, (await client.GetAsync("/api/contact/all/1?searchTerm=cara").Data()).GetProperty("totalCount").GetInt32());
         await client.PutAsync($"/api/contact/{second}/active/false", null);
         Assert.Single((await client.GetAsync("/api/contact/ddl/1").Data()).EnumerateArray());
-        await client.SendAsync(Delete("/api/contact/1", new[] { id }));
+        await client.DeleteAsJsonAsync("/api/contact/1", new[] { id });
         Assert.Equal(1, (await client.GetAsync("/api/contact/all/1").Data()).GetProperty("totalCount").GetInt32());
     }
 
@@ -113,7 +111,7 @@ public class ContactTests(ApiFixture api)
         Assert.Equal("People", Assert.Single((await client.GetAsync("/api/configuration/ddl/1").Data()).EnumerateArray()).GetProperty("config").GetString());
 
         await client.DeleteAsync($"/api/configuration/{sales}/1");
-        await client.SendAsync(Delete("/api/configuration/bulk/1", new[] { hr }));
+        await client.DeleteAsJsonAsync("/api/configuration/bulk/1", new[] { hr });
         Assert.Equal(0, (await client.GetAsync("/api/configuration/all/1").Data()).GetProperty("totalCount").GetInt32());
         Assert.Equal(1, (await client.GetAsync("/api/configuration/all/2").Data()).GetProperty("totalCount").GetInt32());
     }

@@ -108,8 +108,7 @@ public class TeamWorkspaceTests(ApiFixture api)
         Assert.Contains("Inactive", (await api.Login(memberEmail, "Passw0rd!")).GetProperty("message").GetString());
 
         Assert.Equal(HttpStatusCode.OK, (await admin.DeleteAsync($"/api/team/{pendingId}")).StatusCode);
-        var bulk = new HttpRequestMessage(HttpMethod.Delete, "/api/team/bulk") { Content = JsonContent.Create(new[] { memberId }) };
-        Assert.Equal(HttpStatusCode.OK, (await admin.SendAsync(bulk)).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await admin.DeleteAsJsonAsync("/api/team/bulk", new[] { memberId })).StatusCode);
         Assert.Equal(0, (await admin.GetAsync("/api/team/ddl").Data()).GetArrayLength());
     }
 }

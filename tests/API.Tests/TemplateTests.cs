@@ -6,8 +6,6 @@ namespace API.Tests;
 [Collection("api")]
 public class TemplateTests(ApiFixture api)
 {
-    private static HttpRequestMessage Delete(string url, object body) => new(HttpMethod.Delete, url) { Content = JsonContent.Create(body) };
-
     /// Adds a template with the given reply types and returns its id.
     public static async Task<long> AddTemplate(HttpClient client, string name, params string[] replies)
     {
@@ -27,7 +25,7 @@ public class TemplateTests(ApiFixture api)
         await client.PatchAsync($"/api/Template/category/{id}/1/false", null);
         Assert.Equal(0, (await client.GetAsync("/api/Template/category/ddl/1").Data()).GetArrayLength());
         Assert.Equal(1, (await client.GetAsync("/api/Template/category/all/1?searchTerm=wel").Data()).GetProperty("totalCount").GetInt32());
-        await client.SendAsync(Delete("/api/Template/category/1", new[] { id }));
+        await client.DeleteAsJsonAsync("/api/Template/category/1", new[] { id });
         Assert.Equal(0, (await client.GetAsync("/api/Template/category/all/1").Data()).GetProperty("totalCount").GetInt32());
     }
 
@@ -51,7 +49,7 @@ public class TemplateTests(ApiFixture api)
         Assert.Equal(0, (await client.GetAsync("/api/Template/ddl/1/1?categoryId=2").Data()).GetArrayLength());
         await client.PatchAsync($"/api/Template/{id}/active/false", null);
         Assert.Equal(0, (await client.GetAsync("/api/Template/ddl/1/1").Data()).GetArrayLength());
-        await client.SendAsync(Delete("/api/Template/1", new[] { id }));
+        await client.DeleteAsJsonAsync("/api/Template/1", new[] { id });
         Assert.Equal(0, (await client.GetAsync("/api/Template/all/1/1").Data()).GetProperty("totalCount").GetInt32());
     }
 
@@ -80,7 +78,7 @@ public class TemplateTests(ApiFixture api)
         await client.PutAsync($"/api/Workflow/{id}/active/false", null);
         Assert.Equal(0, (await client.GetAsync("/api/Workflow/ddl/1").Data()).GetArrayLength());
         Assert.Equal(1, (await client.GetAsync("/api/Workflow/all/1?searchTerm=flow").Data()).GetProperty("totalCount").GetInt32());
-        await client.SendAsync(Delete("/api/Workflow/1", new[] { id }));
+        await client.DeleteAsJsonAsync("/api/Workflow/1", new[] { id });
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/Workflow/{id}")).StatusCode);
     }
 }
