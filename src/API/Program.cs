@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using API.Controllers;
 using DataAccess;
 using DataAccess.Repository.Workspace;
 using Hangfire;

@@ -209,7 +209,6 @@ namespace Infrastructure.Services.Contract
 
     public class StorageFile
     {
-        public string Name { get; set; } = "";
         public string Url { get; set; } = "";
     }
 }

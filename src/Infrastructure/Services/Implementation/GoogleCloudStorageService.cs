@@ -25,7 +25,7 @@ namespace Infrastructure.Services.Implementation
             await using var stream = file.OpenReadStream();
             var uploaded = await Client().UploadObjectAsync(settings.BucketName, path, file.ContentType, stream,
                 new UploadObjectOptions { PredefinedAcl = PredefinedObjectAcl.PublicRead });
-            return new StorageFile { Name = uploaded.Name, Url = $"{PublicRoot}/{settings.BucketName}/{Uri.EscapeDataString(uploaded.Name).Replace("%2F", "/")}" };
+            return new StorageFile { Url = $"{PublicRoot}/{settings.BucketName}/{Uri.EscapeDataString(uploaded.Name).Replace("%2F", "/")}" };
         }
 
         public async Task DeleteFileAsync(string fileUrl, bool throwIfMissing)
