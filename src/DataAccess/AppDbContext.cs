@@ -38,6 +38,7 @@ namespace DataAccess
         {
             base.OnModelCreating(builder);
             builder.Entity<Campaign>().HasMany(x => x.Groups).WithMany();
+            builder.Entity<UserRoles>().HasMany(x => x.Accesses).WithOne().HasForeignKey(x => x.RoleId);
         }
     }
 

@@ -54,12 +54,12 @@ public class ContactTests(ApiFixture api)
     }
 
     [Fact]
-    public async Task Import_skips_existing_contacts_and_fills_the_group()
+    public async Task Import_skips_known_emails_and_phones_and_fills_the_group()
     {
         var (client, _) = await api.Admin();
         await AddContact(client, "old@example.com", "1");
         var groupId = (await client.PostAsJsonAsync("/api/contact/group", new { workspaceId = 1, name = "Imported" }).Data()).GetInt64();
-        var contacts = new[] { new { email = "old@example.com", phoneNumber = "9" }, new { email = "new@example.com", phoneNumber = "2" } };
+        var contacts = new[] { new { email = "old@example.com", phoneNumber = "9" }, new { email = "new@example.com", phoneNumber = "2" }, new { email = "other@example.com", phoneNumber = "1" } };
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/contact/import", new { workspaceId = 1, groupId, contacts })).StatusCode);
         Assert.Equal(2, (await client.GetAsync("/api/contact/all/1").Data()).GetProperty("totalCount").GetInt32());
         var members = (await client.GetAsync($"/api/contact/group/{groupId}").Data()).GetProperty("contacts");
@@ -92,8 +92,8 @@ public class ContactTests(ApiFixture api)
         Assert.Equal("Initech", row.GetProperty("customFields")[0].GetProperty("value").GetString());
 
         Assert.Equal(409, (await (await admin.DeleteAsync($"/api/customField/{fieldId}")).Json()).GetProperty("statusCode").GetInt32());
-        Assert.Equal(HttpStatusCode.OK, (await admin.DeleteAsync($"/api/customField/{fieldId}?forcefully=true")).StatusCode);
-        Assert.Equal(0, (await admin.GetAsync($"/api/customField/contact/{contactId}").Data()).GetArrayLength());
+        await admin.DeleteAsJsonAsync("/api/contact/1", new[] { contactId });
+        Assert.Equal(200, (await (await admin.DeleteAsync($"/api/customField/{fieldId}")).Json()).GetProperty("statusCode").GetInt32());
     }
 
     [Fact]

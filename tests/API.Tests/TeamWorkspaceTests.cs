@@ -97,7 +97,7 @@ public class TeamWorkspaceTests(ApiFixture api)
         var pendingId = (await admin.GetAsync("/api/team?status=3").Data()).GetProperty("items")[0].GetProperty("id").GetString();
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync($"/api/team/{pendingId}/true", null)).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await admin.PostAsync($"/api/team/resend-invite?email={email}", null)).StatusCode);
-        await api.Mail(email, "Email Confirmation", 2);
+        Assert.Equal(memberEmail, ApiFixture.Link(await api.Mail(email, "Email Confirmation", 2), "role"));
 
         Assert.Equal(2, (await admin.GetAsync("/api/team/ddl").Data()).GetArrayLength());
         Assert.Equal(1, (await admin.GetAsync("/api/team?searchTerm=pending").Data()).GetProperty("totalCount").GetInt32());

@@ -152,7 +152,7 @@ namespace API.Controllers
             var roleName = string.Empty;
             if (roles != null && roles.Any())
             {
-                var role = await roleService.GetByName(roles.FirstOrDefault() ?? string.Empty);
+                var role = await roleService.GetByName(roles.FirstOrDefault(x => x != RolesName.AdminStaff) ?? string.Empty);
                 if (role is not null)
                 {
                     roleName = role.DisplayName;

@@ -151,7 +151,10 @@ namespace Infrastructure.Services.Implementation
 
         public async Task<bool> DeleteContact(Guid tenantId, long workspaceId, List<long> ids)
         {
-            db.Contacts.RemoveRange(await Contacts(tenantId, workspaceId).Where(x => ids.Contains(x.Id)).ToListAsync());
+            var contacts = await Contacts(tenantId, workspaceId).Where(x => ids.Contains(x.Id)).ToListAsync();
+            var contactIds = contacts.Select(x => x.Id).ToList();
+            db.CustomFieldValues.RemoveRange(db.CustomFieldValues.Where(x => contactIds.Contains(x.TargetId) && db.CustomFields.Any(f => f.Id == x.CustomFieldId && f.TargetType == 1)));
+            db.Contacts.RemoveRange(contacts);
             return await Save();
         }
 
@@ -165,8 +168,10 @@ namespace Infrastructure.Services.Implementation
         public async Task<bool> Import(Guid tenantId, string userId, ContactImportDetailsVM vm)
         {
             var existing = (await Contacts(tenantId, vm.WorkspaceId).Select(x => x.Email!.ToLower()).ToListAsync()).ToHashSet();
+            var phones = (await Contacts(tenantId, vm.WorkspaceId).Where(x => x.PhoneNumber != null && x.PhoneNumber != "").Select(x => x.PhoneNumber!).ToListAsync()).ToHashSet();
             var group = await Groups(tenantId, vm.WorkspaceId).Include(x => x.Contacts).FirstOrDefaultAsync(x => x.Id == vm.GroupId);
-            foreach (var item in vm.Contacts.Where(x => !string.IsNullOrWhiteSpace(x.Email) && existing.Add(x.Email.Trim().ToLower())))
+            foreach (var item in vm.Contacts.Where(x => !string.IsNullOrWhiteSpace(x.Email) && !existing.Contains(x.Email.Trim().ToLower())
+                && (string.IsNullOrWhiteSpace(x.PhoneNumber) || phones.Add(x.PhoneNumber.Trim())) && existing.Add(x.Email.Trim().ToLower())))
             {
                 var contact = new Contact { TenantId = tenantId, WorkspaceId = vm.WorkspaceId };
                 Fill(contact, item);
