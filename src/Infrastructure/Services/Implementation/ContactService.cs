@@ -167,12 +167,17 @@ namespace Infrastructure.Services.Implementation
 
         public async Task<bool> Import(Guid tenantId, string userId, ContactImportDetailsVM vm)
         {
-            var existing = (await Contacts(tenantId, vm.WorkspaceId).Select(x => x.Email!.ToLower()).ToListAsync()).ToHashSet();
-            var phones = (await Contacts(tenantId, vm.WorkspaceId).Where(x => x.PhoneNumber != null && x.PhoneNumber != "").Select(x => x.PhoneNumber!).ToListAsync()).ToHashSet();
+            var known = await Contacts(tenantId, vm.WorkspaceId).Select(x => new { x.Email, x.PhoneNumber }).ToListAsync();
+            var emails = known.Select(x => x.Email!.ToLower()).ToHashSet();
+            var phones = known.Select(x => x.PhoneNumber).Where(x => !string.IsNullOrEmpty(x)).ToHashSet();
             var group = await Groups(tenantId, vm.WorkspaceId).Include(x => x.Contacts).FirstOrDefaultAsync(x => x.Id == vm.GroupId);
-            foreach (var item in vm.Contacts.Where(x => !string.IsNullOrWhiteSpace(x.Email) && !existing.Contains(x.Email.Trim().ToLower())
-                && (string.IsNullOrWhiteSpace(x.PhoneNumber) || phones.Add(x.PhoneNumber.Trim())) && existing.Add(x.Email.Trim().ToLower())))
+            foreach (var item in vm.Contacts)
             {
+                if (string.IsNullOrWhiteSpace(item.Email)) continue;
+                string email = item.Email.Trim().ToLower(), phone = item.PhoneNumber.Trim();
+                if (emails.Contains(email) || phone != "" && phones.Contains(phone)) continue;
+                emails.Add(email);
+                phones.Add(phone);
                 var contact = new Contact { TenantId = tenantId, WorkspaceId = vm.WorkspaceId };
                 Fill(contact, item);
                 db.Contacts.Add(contact);
