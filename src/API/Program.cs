@@ -23,6 +23,7 @@ var connectionString = builder.Configuration.GetConnectionString("DefaultConnect
 var appSettings = builder.Configuration.GetSection("AppSettings");
 services.Configure<AppSettingsDto>(appSettings);
 var jwt = appSettings.Get<AppSettingsDto>()!.Jwt!;
+Shared.Helper.EncryptionHelper.SetKey(appSettings["EncryptionKey"]!);
 
 services.AddDbContext<AppDbContext>(o => o.UseNpgsql(connectionString));
 services.AddIdentity<ApplicationUser, UserRoles>().AddEntityFrameworkStores<AppDbContext>().AddDefaultTokenProviders();

@@ -48,6 +48,7 @@ namespace Models
         public string? AppBaseUrl { get; set; }
         public string? ApiBaseUrl { get; set; }
         public string? InviteUserPassword { get; set; }
+        public string? GoogleClientId { get; set; }
         public JwtSettings? Jwt { get; set; }
         public SmtpSettings Smtp { get; set; } = new();
         public GoogleCloudSettings GoogleCloud { get; set; } = new();

@@ -55,7 +55,7 @@ public class AccountTests(ApiFixture api)
     [Fact]
     public async Task Forgot_reset_and_change_password()
     {
-        var (_, email) = await api.Admin();
+        var (admin, email) = await api.Admin();
         var client = api.CreateClient();
         await client.PostAsJsonAsync("/api/auth/forgot-password", new { email });
         var token = ApiFixture.Link(await api.Mail(email, "Reset Password"));
@@ -64,8 +64,10 @@ public class AccountTests(ApiFixture api)
         Assert.Contains("/auth/login", await api.Mail(email, "Password reset"));
         Assert.True((await api.Login(email, "NewPassw0rd!")).TryGetProperty("twostepAuthRequired", out _));
 
-        res = await client.PostAsync($"/api/auth/changePassword?email={email}&newPassword=Third0ne!", null);
-        Assert.Equal(HttpStatusCode.OK, res.StatusCode);
+        var change = $"/api/auth/changePassword?email={email}&newPassword=Third0ne!";
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsync(change, null)).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await (await api.Admin()).Client.PostAsync(change, null)).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await admin.PostAsync(change, null)).StatusCode);
         Assert.True((await api.Login(email, "Third0ne!")).TryGetProperty("twostepAuthRequired", out _));
     }
 
@@ -107,7 +109,8 @@ public class AccountTests(ApiFixture api)
     public async Task Test_email_is_sent()
     {
         var email = ApiFixture.NewEmail();
-        Assert.Equal(HttpStatusCode.OK, (await api.CreateClient().GetAsync($"/api/test/email?email={email}")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await api.CreateClient().GetAsync($"/api/test/email?email={email}")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await (await api.Admin()).Client.GetAsync($"/api/test/email?email={email}")).StatusCode);
         Assert.Contains("test email", await api.Mail(email, "Test"));
     }
 }

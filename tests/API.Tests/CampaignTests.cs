@@ -113,4 +113,27 @@ public class CampaignTests(ApiFixture api)
         for (var i = 0; i < 20 && connection.GetStateData(jobs[1].Key).Name != "Deleted"; i++) await Task.Delay(500);
         Assert.Equal("Deleted", connection.GetStateData(jobs[1].Key).Name);
     }
+
+    [Fact]
+    public async Task Records_of_another_tenant_are_not_found_by_id()
+    {
+        var (client, _) = await api.Admin();
+        var (template, group, _) = await Audience(client, "Mine", 1);
+        await client.PostAsJsonAsync("/api/Template/category", new { workspaceId = 1, name = "Mine" });
+        var templateCategory = (await client.GetAsync("/api/Template/category/ddl/1").Data())[0].GetProperty("id").GetInt32();
+        await client.PostAsJsonAsync("/api/Campaign/category/1", new { name = "Mine" });
+        var campaignCategory = (await client.GetAsync("/api/Campaign/category/ddl/1").Data())[0].GetProperty("id").GetInt32();
+        await client.PostAsJsonAsync("/api/Workflow", new { workspaceId = 1, name = "Mine", root = new { templateId = template } });
+        var workflow = (await client.GetAsync("/api/Workflow/ddl/1").Data())[0].GetProperty("id").GetInt64();
+        await client.PostAsJsonAsync("/api/Campaign", new { workspaceId = 1, categoryId = campaignCategory, campaignTypeId = 1, name = "Mine", startDateTime = At(60), endDateTime = At(120), templateId = template, groupIds = new[] { group }, reminderDates = Array.Empty<string>() });
+        var campaign = (await client.GetAsync("/api/Campaign/all/1").Data()).GetProperty("items")[0].GetProperty("id").GetInt64();
+
+        var (other, _) = await api.Admin();
+        foreach (var url in new[] { $"/api/Template/category/{templateCategory}", $"/api/Campaign/category/{campaignCategory}", $"/api/contact/group/{group}", $"/api/Campaign/{campaign}" })
+            Assert.Equal(JsonValueKind.Null, (await other.GetAsync(url).Data()).ValueKind);
+        Assert.Equal(HttpStatusCode.NotFound, (await other.GetAsync($"/api/Workflow/{workflow}")).StatusCode);
+        var contact = (await other.PostAsJsonAsync("/api/contact", new { workspaceId = 1, firstName = "Mal", email = ApiFixture.NewEmail(), phoneNumber = "1" }).Data()).GetInt64();
+        await other.PostAsJsonAsync("/api/contact/add/group", new { groupId = group, contactIds = new[] { contact } });
+        Assert.Single((await client.GetAsync($"/api/contact/group/{group}").Data()).GetProperty("contacts").EnumerateArray());
+    }
 }

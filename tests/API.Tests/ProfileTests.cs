@@ -20,6 +20,8 @@ public class ProfileTests(ApiFixture api)
         var (client, email) = await api.Admin();
         var profile = new { firstName = "Ann", lastName = "Smith", phone = "123", currentPassword = "wrong", newPassword = "NewPassw0rd!", confirmNewPassword = "NewPassw0rd!" };
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/profile", profile)).StatusCode);
+        var weak = profile with { currentPassword = "Passw0rd!", newPassword = "abc", confirmNewPassword = "abc" };
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/profile", weak)).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/profile", profile with { currentPassword = "Passw0rd!" })).StatusCode);
         Assert.Equal("Smith", (await client.GetAsync("/api/me").Data()).GetProperty("lastName").GetString());
         Assert.True((await api.Login(email, "NewPassw0rd!")).TryGetProperty("twostepAuthRequired", out _));
@@ -40,6 +42,11 @@ public class ProfileTests(ApiFixture api)
         Assert.Equal("second", await web.GetStringAsync(second));
         Assert.Equal(HttpStatusCode.NotFound, (await web.GetAsync(first)).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync("/api/profile/image", Photo($"{name}.txt", "text"u8.ToArray()))).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync("/api/profile/image", Photo(name, "text"u8.ToArray()))).StatusCode);
+
+        var (other, _) = await api.Admin();
+        await other.PostAsync("/api/profile/image", Photo($"{name}-2.png", "other"u8.ToArray()));
+        Assert.Equal("second", await web.GetStringAsync(second));
     }
 
     [Fact]

@@ -104,11 +104,27 @@ public class TeamWorkspaceTests(ApiFixture api)
         Assert.Equal(HttpStatusCode.OK, (await admin.PutAsJsonAsync($"/api/team/{memberId}", new { firstName = "Rob", lastName = "Lee", roleId })).StatusCode);
         var member = (await admin.GetAsync("/api/team?searchTerm=rob").Data()).GetProperty("items")[0];
         Assert.Equal(roleId, member.GetProperty("roleId").GetString());
+        var claims = new JwtSecurityTokenHandler().ReadJwtToken((await api.Login(memberEmail, "Passw0rd!")).GetProperty("data").GetProperty("accessToken").GetString()).Claims;
+        Assert.Contains(claims, x => x.Type.EndsWith("role") && x.Value == "AdminStaff");
         Assert.Equal(HttpStatusCode.OK, (await admin.PostAsync($"/api/team/{memberId}/false", null)).StatusCode);
         Assert.Contains("Inactive", (await api.Login(memberEmail, "Passw0rd!")).GetProperty("message").GetString());
 
         Assert.Equal(HttpStatusCode.OK, (await admin.DeleteAsync($"/api/team/{pendingId}")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await admin.DeleteAsJsonAsync("/api/team/bulk", new[] { memberId })).StatusCode);
         Assert.Equal(0, (await admin.GetAsync("/api/team/ddl").Data()).GetArrayLength());
+    }
+
+    [Fact]
+    public async Task Team_members_of_another_tenant_are_not_found()
+    {
+        var (admin, _) = await api.Admin();
+        var (_, memberId, memberEmail) = await api.Member(admin);
+        var (other, _) = await api.Admin();
+        Assert.Equal(HttpStatusCode.BadRequest, (await other.PutAsJsonAsync($"/api/team/{memberId}", new { firstName = "Eve", lastName = "X", roleId = "x" })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await other.PostAsync($"/api/team/{memberId}/false", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await other.DeleteAsync($"/api/team/{memberId}")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await other.DeleteAsJsonAsync("/api/team/bulk", new[] { memberId })).StatusCode);
+        Assert.Equal("Bob", (await admin.GetAsync("/api/team").Data()).GetProperty("items")[0].GetProperty("firstName").GetString());
+        Assert.True((await api.Login(memberEmail, "Passw0rd!")).TryGetProperty("twostepAuthRequired", out _));
     }
 }

@@ -148,7 +148,7 @@ public class AuthController : BaseController
 
         try
         {
-            var payload = await GoogleJsonWebSignature.ValidateAsync(model.Token, new GoogleJsonWebSignature.ValidationSettings());
+            var payload = await GoogleJsonWebSignature.ValidateAsync(model.Token, new GoogleJsonWebSignature.ValidationSettings { Audience = new[] { options.GoogleClientId ?? string.Empty } });
 
             if (payload is null)
                 return BadRequest(new ResponseModel(400, "Invalid Google sign-in request"));
@@ -433,13 +433,13 @@ public class AuthController : BaseController
         return BadRequest(new ResponseModel(400, new { message = ResponseText.InvitationIsNotAccepted }));
     }
     [HttpPost]
-    [AllowAnonymous]
+    [Authorize]
     [Route("changePassword")]
     public async Task<IActionResult> ResetPassword(string email, string newPassword)
     {
         var user = await userManager.FindByEmailAsync(email);
 
-        if (user is null)
+        if (user is null || user.Id != UserId)
             return BadRequest(new ResponseModel(400, new { message = ResponseText.UserNotFound }));
 
         var token = await userManager.GeneratePasswordResetTokenAsync(user);
@@ -481,7 +481,7 @@ public class AuthController : BaseController
             UserId = user?.Id ?? string.Empty,
             UserName = (user?.FirstName ?? string.Empty) + " " + (user?.LastName ?? string.Empty),
             TenantId = user?.TenantId ?? Guid.Empty,
-            Timezone = settings.Timezone,
+            Timezone = settings?.Timezone,
             DateTimeFormat = dateTimeFormat,
             Roles = roles,
         };

@@ -69,7 +69,7 @@ public class CampaignController : BaseController
     [HttpGet("category/{id:int}")]
     public async Task<IActionResult> GetCampaignsCategoryById(int id)
     {
-        var response = await _campaignService.GetCampaignsCategoryById(id);
+        var response = await _campaignService.GetCampaignsCategoryById(TenantId, id);
         return Ok(new ResponseModel(200, response));
     }
 
@@ -126,7 +126,7 @@ public class CampaignController : BaseController
     [HttpGet("{id:long}")]
     public async Task<IActionResult> GetCampaignById([FromRoute] long id)
     {
-        var response = await _campaignService.GetCampaignById(id);
+        var response = await _campaignService.GetCampaignById(TenantId, id);
         return Ok(new ResponseModel(200, response));
     }
 
@@ -137,11 +137,13 @@ public class CampaignController : BaseController
         var endDateUTC = TimeZoneConverter.ConvertToUTC(vm.EndDateTime, Timezone);
         if (startDateUTC < DateTime.UtcNow)
         {
-            vm.StartDateTime = startDateUTC = DateTime.UtcNow.AddMinutes(5);
+            startDateUTC = DateTime.UtcNow.AddMinutes(5);
+            vm.StartDateTime = TimeZoneConverter.ConvertFromUTC(startDateUTC, Timezone);
         }
         if (endDateUTC < DateTime.UtcNow)
         {
-            vm.EndDateTime = endDateUTC = DateTime.UtcNow.AddMinutes(10);
+            endDateUTC = DateTime.UtcNow.AddMinutes(10);
+            vm.EndDateTime = TimeZoneConverter.ConvertFromUTC(endDateUTC, Timezone);
         }
         var id = await _campaignService.AddCampaign(TenantId, UserId, vm);
 
@@ -261,6 +263,7 @@ public class CampaignController : BaseController
             {
                 DateTime date = reminderDate.ReminderDate;
                 DateTime isoDate = TimeZoneConverter.ConvertToUTC(date, settings.Timezone);
+                if (isoDate < DateTime.UtcNow) continue;
                 _ = backgroundJobClient.Schedule(
                     () => emailService.SendCampaignEmail(
                         new CampaignEmailDto()

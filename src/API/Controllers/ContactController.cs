@@ -45,7 +45,7 @@ namespace API.Controllers
         [HttpGet("group/{id:long}")]
         public async Task<IActionResult> GetGroupById(long id)
         {
-            var response = await _contactService.GetGroupById(id);
+            var response = await _contactService.GetGroupById(TenantId, id);
             return Ok(new ResponseModel(200, response));
         }
 
@@ -103,7 +103,7 @@ namespace API.Controllers
         [HttpPost("add/group")]
         public async Task<IActionResult> AddContactsInGroup([FromBody] GroupContactDetailVM vm)
         {
-            var response = await _contactService.AddContactsInGroup(vm);
+            var response = await _contactService.AddContactsInGroup(TenantId, vm);
             return Ok(new ResponseModel(200, response));
         }
 

@@ -109,7 +109,7 @@ namespace API.Controllers
             }
 
             var user = await userManager.FindByIdAsync(id);
-            if (user is null)
+            if (user is null || !user.TenantId.Equals(TenantId))
             {
                 return BadRequest(new ResponseModel(StatusCodes.Status400BadRequest, new { message = ResponseText.UserNotFound }));
             }
@@ -123,16 +123,17 @@ namespace API.Controllers
                 return BadRequest(new ResponseModel(StatusCodes.Status400BadRequest, new { message = ResponseText.InvalidRole }));
             }
             var roles = await userManager.GetRolesAsync(user);
-            if (roles.Any(x=> !x.Equals(role.Name)))
+            var roleRes = IdentityResult.Success;
+            if (!roles.Contains(role.Name ?? string.Empty))
             {
-                var roleRes = await userManager.RemoveFromRolesAsync(user, roles);
+                roleRes = await userManager.RemoveFromRolesAsync(user, roles.Where(x => x != RolesName.AdminStaff));
                 if (roleRes.Succeeded && !string.IsNullOrEmpty(role.Name))
                 {
                     roleRes = await userManager.AddToRoleAsync(user, role.Name);
                 }
             }
 
-            return !updateRes.Succeeded ? BadRequest(new ResponseModel(StatusCodes.Status400BadRequest, new { message = ResponseText.InvalidRole })) : Ok(new ResponseModel(StatusCodes.Status200OK, new { message = "Team member updated successfully" }));
+            return !updateRes.Succeeded || !roleRes.Succeeded ? BadRequest(new ResponseModel(StatusCodes.Status400BadRequest, new { message = ResponseText.InvalidRole })) : Ok(new ResponseModel(StatusCodes.Status200OK, new { message = "Team member updated successfully" }));
         }
 
         [HttpPost]
@@ -172,7 +173,7 @@ namespace API.Controllers
             }
 
             var user = await userManager.FindByIdAsync(id);
-            if(user is null)
+            if(user is null || !user.TenantId.Equals(TenantId))
             {
                 return BadRequest(new ResponseModel(StatusCodes.Status400BadRequest, new { message = ResponseText.UserNotFound }));
             }
@@ -189,18 +190,18 @@ namespace API.Controllers
             {
                 return BadRequest(new ResponseModel(StatusCodes.Status400BadRequest, new { message = ResponseText.InvalidInputData }));
             }
-            var isSucess = false;
+            var isSucess = true;
 
             foreach (var id in ids)
             {
                 var user = await userManager.FindByIdAsync(id);
-                if (user is null)
+                if (user is null || !user.TenantId.Equals(TenantId))
                 {
                     return BadRequest(new ResponseModel(StatusCodes.Status400BadRequest, new { message = ResponseText.UserNotFound }));
                 }
 
                 var res = await userManager.DeleteAsync(user);
-                isSucess = res.Succeeded;
+                isSucess &= res.Succeeded;
             }
 
             
@@ -211,7 +212,7 @@ namespace API.Controllers
         public async Task<IActionResult> MakeActive([FromRoute] string id, [FromRoute] bool status)
         {
             var user = await userManager.FindByIdAsync(id);
-            if (user is null)
+            if (user is null || !user.TenantId.Equals(TenantId))
             {
                 return BadRequest(new ResponseModel(StatusCodes.Status400BadRequest, new { message = ResponseText.UserNotFound }));
             }
@@ -235,8 +236,8 @@ namespace API.Controllers
                 Token = resetToken
             }));
             var url = options.AppBaseUrl + "/auth/set-password";
-            var name = user.FirstName + "+" + user.LastName;
-            var href = $@"{url}?name={name}&email={user.Email}&role={roleName}&token={Uri.EscapeDataString(param)}";
+            var name = user.FirstName + " " + user.LastName;
+            var href = $@"{url}?name={Uri.EscapeDataString(name)}&email={Uri.EscapeDataString(user.Email ?? string.Empty)}&role={Uri.EscapeDataString(roleName)}&token={Uri.EscapeDataString(param)}";
             var paramDictionary = new Dictionary<string, string>
             {
                 { "apiUrl",options.AppBaseUrl + "/EmailTemplates"},

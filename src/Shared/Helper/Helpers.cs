@@ -6,7 +6,10 @@ namespace Shared.Helper
 {
     public static class EncryptionHelper
     {
-        private static readonly byte[] Key = SHA256.HashData(Encoding.UTF8.GetBytes("Back end email campaign token key"));
+        private static byte[] Key = [];
+
+        /// Derives the key from the passphrase in the settings (AppSettings:EncryptionKey); Program calls it at start.
+        public static void SetKey(string passphrase) => Key = SHA256.HashData(Encoding.UTF8.GetBytes(passphrase));
 
         public static string Encrypt(string text)
         {

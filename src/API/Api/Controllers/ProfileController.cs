@@ -48,7 +48,11 @@ namespace API.Controllers
                     var isCurrentPasswordMatch = await userManager.CheckPasswordAsync(user, vm.CurrentPassword);
                     if (isCurrentPasswordMatch)
                     {
-                        await userManager.ChangePasswordAsync(user, vm.CurrentPassword, vm.NewPassword);
+                        var passwordRes = await userManager.ChangePasswordAsync(user, vm.CurrentPassword, vm.NewPassword);
+                        if (!passwordRes.Succeeded)
+                        {
+                            return BadRequest(new ResponseModel(400, new { message = string.Join(" ", passwordRes.Errors.Select(x => x.Description)) }));
+                        }
                     }
                     else
                     {
@@ -75,7 +79,7 @@ namespace API.Controllers
             if (vm.Photo != null) {
                 string fileExtension = Path.GetExtension(vm.Photo.FileName).ToLower();
 
-                if (!Shared.Constant.AllowedFileExtensions.ImageExtensions.Any(x => x.Contains(fileExtension))) {
+                if (!Shared.Constant.AllowedFileExtensions.ImageExtensions.Contains(fileExtension)) {
                     return BadRequest(new ResponseModel(400, "Only image file extension is allowed " + string.Join(",", Shared.Constant.AllowedFileExtensions.ImageExtensions)));
                 }
             }
@@ -89,16 +93,17 @@ namespace API.Controllers
                     return BadRequest(new ResponseModel(400, new { message = "User not found" }));
                 }
 
-                if ( !string.IsNullOrEmpty(user.ProfileImageUrl) )
-                {
-                    await googleCloudStorageService.DeleteFileAsync(user.ProfileImageUrl, false);
-                }
-
-                string path = "user_profile/" + vm?.Photo?.FileName;
+                var oldImageUrl = user.ProfileImageUrl;
+                string path = $"user_profile/{UserId}/{Guid.NewGuid():N}{Path.GetExtension(vm.Photo!.FileName).ToLower()}";
                 dynamic fileRes = await googleCloudStorageService.UploadPublicFileAsync(vm.Photo, path);
 
                 user.ProfileImageUrl = (string)fileRes.Url;
                 res = await userManager.UpdateAsync(user);
+
+                if ( res.Succeeded && !string.IsNullOrEmpty(oldImageUrl) )
+                {
+                    await googleCloudStorageService.DeleteFileAsync(oldImageUrl, false);
+                }
             }
             catch (Exception ex) {
                 return BadRequest(new ResponseModel(400, new { message = ex.Message }));

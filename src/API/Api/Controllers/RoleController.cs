@@ -63,7 +63,7 @@ namespace API.Controllers
         public async Task<IActionResult> UpdateRole([FromBody] RoleVM role, [FromRoute] string id)
         {
             if (string.IsNullOrEmpty(role.Name) || string.IsNullOrWhiteSpace(role.Name)) return BadRequest(new ResponseModel(400, new { message = ResponseText.InvalidInputData }));
-            if (role.RoleAccess?.Any() == false) return BadRequest(new ResponseModel(400, new { message = ResponseText.PleaseSelectAccessForRoles }));
+            if (role.RoleAccess?.All(x => x.IsView == false) == true) return BadRequest(new ResponseModel(400, new { message = ResponseText.PleaseSelectAccessForRoles }));
             var isSuccessfullyUpdated = await roleService.UpdateRole(id, role, TenantId);
 
             return !isSuccessfullyUpdated ? BadRequest(new ResponseModel(400, new { message = ResponseText.UpdatingDataHasBeenFailed })) :

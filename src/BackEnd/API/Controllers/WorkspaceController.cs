@@ -65,7 +65,10 @@ namespace API.Controllers
             workspaceService.CheckByEmail(vm.Email, TenantId);
 
             (id, code) = await workspaceService.Add(TenantId, UserId, vm);
-            _ = backgroundJobClient.Enqueue(() => SendEmailConfirmation(vm.Name, vm.Email, code));
+            if (id > 0)
+            {
+                _ = backgroundJobClient.Enqueue(() => SendEmailConfirmation(vm.Name, vm.Email, code));
+            }
             return id <= 0 ? BadRequest(new ResponseModel(400, ResponseText.SomethingGoesWrong)) : Ok(new ResponseModel(200, "Workspace added successfully. Please verify your email to activate it. A confirmation email has been sent.", new { Id = id }));
         }
 

@@ -44,7 +44,7 @@ public class TemplateController : BaseController
     [HttpGet("category/{id:int}")]
     public async Task<IActionResult> GetTemplateCategoryById(int id)
     {
-        var category = await _TemplateService.GetTemplateCategoryById(id);
+        var category = await _TemplateService.GetTemplateCategoryById(TenantId, id);
         return Ok(new ResponseModel(StatusCodes.Status200OK, category));
     }
 

@@ -1,10 +1,12 @@
 using Infrastructure.Services.Contract;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Models.Dto;
 
 namespace API.Controllers;
 
 [Route("api/test")]
+[Authorize]
 public class TestController : BaseController
 {
     private readonly IEmailService emailService;

@@ -46,7 +46,7 @@ public class WorkFlowController : BaseController
     [HttpGet("{id:int}")]
     public async Task<IActionResult> GetWorkFlowById(int id)
     {
-        var result = await _WorkFlowService.GetWorkflowById(id);
+        var result = await _WorkFlowService.GetWorkflowById(TenantId, id);
         if (result == null)
         {
             return NotFound();
@@ -82,7 +82,7 @@ public class WorkFlowController : BaseController
     [HttpDelete("{workspaceId:long}")]
     public async Task<IActionResult> DeleteWorkFlow([FromRoute] long workspaceId, [FromBody] long[] id)
     {
-        var result = await _WorkFlowService.DeleteWorkFlow(TenantId, id);
+        var result = await _WorkFlowService.DeleteWorkFlow(TenantId, workspaceId, id);
         return !result
             ? BadRequest(new ResponseModel((int)HttpStatusCode.BadRequest,
                 new ErrorModel<string>(ResponseText.SomethingGoesWrong)))

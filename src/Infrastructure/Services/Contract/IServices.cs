@@ -85,13 +85,13 @@ namespace Infrastructure.Services.Contract
     public interface IContactService
     {
         Task<PagedResult<object>> GetAllGroup(Guid tenantId, long workspaceId, SearchPage page, string timezone, string dateTimeFormat);
-        Task<object?> GetGroupById(long id);
+        Task<object?> GetGroupById(Guid tenantId, long id);
         void CheckDuplicateGroupName(Guid tenantId, long workspaceId, string name, long id = 0);
         Task<long> AddGroup(Guid tenantId, ContactGroupVM vm);
         Task<bool> UpdateContactGroup(Guid tenantId, long id, ContactGroupVM vm);
         Task<bool> DeleteGroup(Guid tenantId, long workspaceId, List<long> ids);
         Task<List<object>> GetAllGroupDDL(Guid tenantId, long workspaceId, bool groupWithMembers);
-        Task<bool> AddContactsInGroup(GroupContactDetailVM vm);
+        Task<bool> AddContactsInGroup(Guid tenantId, GroupContactDetailVM vm);
         Task<bool> DeleteContactFromGroup(Guid tenantId, GroupContactDetailVM vm);
         Task<bool> GroupMarkActive(Guid tenantId, long workspaceId, long groupId, bool isActive);
         Task<PagedResult<object>> GetAllContact(Guid tenantId, long workspaceId, SearchPage page, string timezone, string dateTimeFormat);
@@ -138,7 +138,7 @@ namespace Infrastructure.Services.Contract
     {
         Task<PagedResult<object>> GetAllTemplateCategory(Guid tenantId, long workspaceId, SearchPage page, string timezone, string dateTimeFormat);
         Task<List<object>> GetAllTemplateCategoryDDL(Guid tenantId, long workspaceId);
-        Task<object?> GetTemplateCategoryById(int id);
+        Task<object?> GetTemplateCategoryById(Guid tenantId, int id);
         void CheckDuplicateCategory(Guid tenantId, long workspaceId, string name, int id = 0);
         Task<int> AddTemplateCategory(Guid tenantId, TemplateCategoryVM vm);
         Task<bool> UpdateTemplateCategory(Guid tenantId, int id, TemplateCategoryVM vm);
@@ -158,11 +158,11 @@ namespace Infrastructure.Services.Contract
     {
         Task<List<object>> GetDDL(Guid tenantId, long workspaceId);
         Task<PagedResult<object>> GetAllWorkFlow(Guid tenantId, long workspaceId, SearchPage page, string timezone, string dateTimeFormat);
-        Task<WorkflowVM?> GetWorkflowById(long id);
+        Task<WorkflowVM?> GetWorkflowById(Guid tenantId, long id);
         void CheckDuplicate(Guid tenantId, long workspaceId, string name, long id = 0);
         Task<long> AddWorkflow(Guid tenantId, string userId, WorkflowVM vm);
         Task<bool> UpdateWorkFlow(Guid tenantId, string userId, long id, WorkflowVM vm);
-        Task<bool> DeleteWorkFlow(Guid tenantId, long[] ids);
+        Task<bool> DeleteWorkFlow(Guid tenantId, long workspaceId, long[] ids);
         Task<bool> MarkActive(Guid tenantId, long id, bool isActive);
     }
 
@@ -170,14 +170,14 @@ namespace Infrastructure.Services.Contract
     {
         Task<List<object>> GetAllCategoryDDL(Guid tenantId, long workspaceId);
         Task<PagedResult<object>> GetAllCategory(Guid tenantId, long workspaceId, SearchPage page, string timezone, string dateTimeFormat);
-        Task<object?> GetCampaignsCategoryById(int id);
+        Task<object?> GetCampaignsCategoryById(Guid tenantId, int id);
         void CheckDuplicateCategory(Guid tenantId, long workspaceId, string name, int id = 0);
         Task<int> AddCategory(Guid tenantId, long workspaceId, CampaignCategoryVM vm, string userId);
         Task<bool> UpdateCategory(Guid tenantId, long workspaceId, int id, CampaignCategoryVM vm);
         Task<bool> DeleteCategory(Guid tenantId, long workspaceId, int[] ids);
         Task<bool> MakeActiveCategory(Guid tenantId, long workspaceId, int id, bool isActive);
         Task<PagedResult<object>> GetAllCampaign(Guid tenantId, long workspaceId, CampaignSearchPage page, string timezone, string dateTimeFormat);
-        Task<object?> GetCampaignById(long id);
+        Task<object?> GetCampaignById(Guid tenantId, long id);
         Task<long> AddCampaign(Guid tenantId, string userId, CampaignVM vm);
         Task<bool> UpdateCampaign(Guid tenantId, long id, CampaignVM vm);
         Task<bool> DeleteCampaign(Guid tenantId, long workspaceId, long[] ids);

@@ -45,7 +45,7 @@ namespace Infrastructure.Services.Implementation
                 response.ReplyTypeId = reply.Id;
                 var token = Uri.EscapeDataString(EncryptionHelper.Encrypt(JsonConvert.SerializeObject(response)));
                 return $"<p><a href=\"{options.Value.ApiBaseUrl}/api/campaignAutomated/feedback?Campaign={token}\">{reply.Name}</a></p>";
-            });
+            }).ToList();
             response.ReplyTypeId = 0;
             return new CampaignLiveDto
             {

@@ -25,7 +25,7 @@ namespace Infrastructure.Services.Implementation
             return query.ToPagedAsync(page, x => (object)new { x.Id, x.Name, x.IsActive, CreatedAt = DateFormatter.Format(x.CreatedAt, timezone, dateTimeFormat) });
         }
 
-        public async Task<object?> GetCampaignsCategoryById(int id) => await db.CampaignCategories.FindAsync(id);
+        public async Task<object?> GetCampaignsCategoryById(Guid tenantId, int id) => await db.CampaignCategories.FirstOrDefaultAsync(x => x.TenantId == tenantId && x.Id == id);
 
         public void CheckDuplicateCategory(Guid tenantId, long workspaceId, string name, int id = 0)
         {
@@ -63,8 +63,8 @@ namespace Infrastructure.Services.Implementation
             });
         }
 
-        public async Task<object?> GetCampaignById(long id) =>
-            await db.Campaigns.Where(x => x.Id == id).Select(x => new
+        public async Task<object?> GetCampaignById(Guid tenantId, long id) =>
+            await db.Campaigns.Where(x => x.TenantId == tenantId && x.Id == id).Select(x => new
             {
                 x.Id, x.WorkspaceId, x.CategoryId, x.CampaignTypeId, x.Name, x.StartDateTime, x.EndDateTime, x.Status, x.IsActive, x.TemplateId, x.WorkflowId,
                 GroupIds = x.Groups.Select(g => g.Id), ReminderDates = x.Reminders.OrderBy(r => r.ReminderDate).Select(r => r.ReminderDate)

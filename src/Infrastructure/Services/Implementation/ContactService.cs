@@ -32,8 +32,8 @@ namespace Infrastructure.Services.Implementation
             return query.ToPagedAsync(page, x => (object)new { x.Id, x.Name, x.IsActive, ContactCount = x.Contacts.Count, CreatedAt = DateFormatter.Format(x.CreatedAt, timezone, dateTimeFormat) });
         }
 
-        public async Task<object?> GetGroupById(long id) =>
-            await db.ContactGroups.Where(x => x.Id == id)
+        public async Task<object?> GetGroupById(Guid tenantId, long id) =>
+            await db.ContactGroups.Where(x => x.TenantId == tenantId && x.Id == id)
                 .Select(x => new { x.Id, x.WorkspaceId, x.Name, x.IsActive, Contacts = x.Contacts.Select(c => new { c.Id, c.FirstName, c.LastName, c.Email }) })
                 .FirstOrDefaultAsync();
 
@@ -69,9 +69,9 @@ namespace Infrastructure.Services.Implementation
             await Groups(tenantId, workspaceId).Where(x => x.IsActive && (!groupWithMembers || x.Contacts.Any()))
                 .OrderBy(x => x.Name).Select(x => (object)new { x.Id, x.Name }).ToListAsync();
 
-        public async Task<bool> AddContactsInGroup(GroupContactDetailVM vm)
+        public async Task<bool> AddContactsInGroup(Guid tenantId, GroupContactDetailVM vm)
         {
-            var group = await db.ContactGroups.Include(x => x.Contacts).FirstOrDefaultAsync(x => x.Id == vm.GroupId);
+            var group = await db.ContactGroups.Include(x => x.Contacts).FirstOrDefaultAsync(x => x.TenantId == tenantId && x.Id == vm.GroupId);
             if (group is null) return false;
             group.Contacts.AddRange(await db.Contacts.Where(x => x.WorkspaceId == group.WorkspaceId && vm.ContactIds.Contains(x.Id) && !x.Groups.Contains(group)).ToListAsync());
             return await Save();

@@ -27,7 +27,7 @@ namespace Infrastructure.Services.Implementation
         public async Task<List<object>> GetAllTemplateCategoryDDL(Guid tenantId, long workspaceId) =>
             await Categories(tenantId, workspaceId).Where(x => x.IsActive).OrderBy(x => x.Name).Select(x => (object)new { x.Id, x.Name }).ToListAsync();
 
-        public async Task<object?> GetTemplateCategoryById(int id) => await db.TemplateCategories.FindAsync(id);
+        public async Task<object?> GetTemplateCategoryById(Guid tenantId, int id) => await db.TemplateCategories.FirstOrDefaultAsync(x => x.TenantId == tenantId && x.Id == id);
 
         public void CheckDuplicateCategory(Guid tenantId, long workspaceId, string name, int id = 0)
         {

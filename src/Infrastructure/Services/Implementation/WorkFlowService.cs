@@ -22,9 +22,9 @@ namespace Infrastructure.Services.Implementation
             return query.ToPagedAsync(page, x => (object)new { x.Id, x.Name, x.IsActive, CreatedAt = DateFormatter.Format(x.CreatedAt, timezone, dateTimeFormat) });
         }
 
-        public async Task<WorkflowVM?> GetWorkflowById(long id)
+        public async Task<WorkflowVM?> GetWorkflowById(Guid tenantId, long id)
         {
-            var workflow = await db.Workflows.Include(x => x.Nodes).FirstOrDefaultAsync(x => x.Id == id);
+            var workflow = await db.Workflows.Include(x => x.Nodes).FirstOrDefaultAsync(x => x.TenantId == tenantId && x.Id == id);
             if (workflow is null) return null;
             WorkflowNodeVM ToVM(WorkflowNode node) => new()
             {
@@ -63,15 +63,18 @@ namespace Infrastructure.Services.Implementation
         {
             var workflow = await db.Workflows.FirstOrDefaultAsync(x => x.TenantId == tenantId && x.Id == id);
             if (workflow is null) return false;
+            await using var transaction = await db.Database.BeginTransactionAsync();
             await db.WorkflowNodes.Where(x => x.WorkflowId == id).ExecuteDeleteAsync();
             workflow.Name = vm.Name.Trim();
             workflow.IsActive = vm.IsActive;
             AddNodes(workflow, vm.Root, null);
-            return await db.SaveChangesAsync() >= 0;
+            var saved = await db.SaveChangesAsync() >= 0;
+            await transaction.CommitAsync();
+            return saved;
         }
 
-        public async Task<bool> DeleteWorkFlow(Guid tenantId, long[] ids) =>
-            await db.Workflows.Where(x => x.TenantId == tenantId && ids.Contains(x.Id)).ExecuteDeleteAsync() > 0;
+        public async Task<bool> DeleteWorkFlow(Guid tenantId, long workspaceId, long[] ids) =>
+            await Workflows(tenantId, workspaceId).Where(x => ids.Contains(x.Id)).ExecuteDeleteAsync() > 0;
 
         public async Task<bool> MarkActive(Guid tenantId, long id, bool isActive) =>
             await db.Workflows.Where(x => x.TenantId == tenantId && x.Id == id).ExecuteUpdateAsync(s => s.SetProperty(x => x.IsActive, isActive)) > 0;

@@ -89,7 +89,6 @@ namespace API.Controllers
                         DateTime reminderDate = campaignReminder.ReminderDate;
 
                         DateTime reminderTime = TimeZoneConverter.ConvertToUTC (reminderDate, timezone);
-                        addEvent = false;
 
                         if (reminderTime >= DateTime.UtcNow)
                         {
