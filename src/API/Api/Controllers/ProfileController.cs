@@ -76,9 +76,8 @@ namespace API.Controllers
             {
                 return BadRequest(new ResponseModel(400, new { message = "Profile image is required" }));
             }
+            string fileExtension = Path.GetExtension(vm.Photo.FileName).ToLower();
             if (vm.Photo != null) {
-                string fileExtension = Path.GetExtension(vm.Photo.FileName).ToLower();
-
                 if (!Shared.Constant.AllowedFileExtensions.ImageExtensions.Contains(fileExtension)) {
                     return BadRequest(new ResponseModel(400, "Only image file extension is allowed " + string.Join(",", Shared.Constant.AllowedFileExtensions.ImageExtensions)));
                 }
@@ -94,7 +93,7 @@ namespace API.Controllers
                 }
 
                 var oldImageUrl = user.ProfileImageUrl;
-                string path = $"user_profile/{UserId}/{Guid.NewGuid():N}{Path.GetExtension(vm.Photo!.FileName).ToLower()}";
+                string path = $"user_profile/{UserId}/{Guid.NewGuid():N}{fileExtension}";
                 dynamic fileRes = await googleCloudStorageService.UploadPublicFileAsync(vm.Photo, path);
 
                 user.ProfileImageUrl = (string)fileRes.Url;
