@@ -476,7 +476,7 @@ public class AuthController : BaseController
             Audience = options?.Jwt?.Audience ?? string.Empty,
             Expiry = string.IsNullOrEmpty(options?.Jwt?.Expiry) ? 1 : Convert.ToInt32(options?.Jwt?.Expiry),
             Issuer = options?.Jwt?.Issuer ?? string.Empty,
-            JwtKey = options?.Jwt?.Key ?? "<jwt-signing-key-placeholder>", // Update this with your Secrcite key
+            JwtKey = options?.Jwt?.Key ?? "<jwt-signing-key-placeholder>", // Update this with your secret key
             UserEmail = user?.Email ?? string.Empty,
             UserId = user?.Id ?? string.Empty,
             UserName = (user?.FirstName ?? string.Empty) + " " + (user?.LastName ?? string.Empty),

@@ -160,7 +160,7 @@ public class CampaignController : BaseController
                     }),
                 DateTime.Now);
 
-            // chnage ac status
+            // change campaign status
             backgroundJobClient.Schedule(() => ChangeStatusOnStartEndDate(id, TenantId, Shared.Constant.Enums.CampaignStatus.Active), startDateUTC);
             backgroundJobClient.Schedule(() => ChangeStatusOnStartEndDate(id, TenantId, Shared.Constant.Enums.CampaignStatus.DeActive), endDateUTC);
 
@@ -183,7 +183,7 @@ public class CampaignController : BaseController
     /// <summary> Get Campaign Created Template Async </summary>
     private async Task<string> GetCampaignCreatedTemplateAsync(Guid tenantId, long campaignId)
     {
-        var campaign = campaignAutomatedService.GetCompaignById(tenantId, campaignId);
+        var campaign = campaignAutomatedService.GetCampaignById(tenantId, campaignId);
 
         Dictionary<string, dynamic?> campaignPlaceholderData = new()
             {

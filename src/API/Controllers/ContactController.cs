@@ -142,12 +142,12 @@ namespace API.Controllers
         }
 
         /// <summary>
-        /// Get all contact with custom filed 
+        /// Get all contact with custom field 
         /// </summary>
         [HttpGet("table/all/{workspaceId:long}")]
-        public async Task<IActionResult> GetAllContactWithCustomFiled([FromQuery] SearchPage searchPage, [FromRoute] long workspaceId)
+        public async Task<IActionResult> GetAllContactWithCustomField([FromQuery] SearchPage searchPage, [FromRoute] long workspaceId)
         {
-            var response = await _contactService.GetAllContactWithCustomFiled(TenantId, CurrentUserId_ParentId, workspaceId, searchPage, Timezone, DateTimeFormat);
+            var response = await _contactService.GetAllContactWithCustomField(TenantId, CurrentUserId_ParentId, workspaceId, searchPage, Timezone, DateTimeFormat);
             return Ok(new ResponseModel(200, response));
         }
 

@@ -190,7 +190,7 @@ namespace API.Controllers
             {
                 return BadRequest(new ResponseModel(StatusCodes.Status400BadRequest, new { message = ResponseText.InvalidInputData }));
             }
-            var isSucess = true;
+            var isSuccess = true;
 
             foreach (var id in ids)
             {
@@ -201,11 +201,11 @@ namespace API.Controllers
                 }
 
                 var res = await userManager.DeleteAsync(user);
-                isSucess &= res.Succeeded;
+                isSuccess &= res.Succeeded;
             }
 
             
-            return !isSucess ? BadRequest(new ResponseModel(StatusCodes.Status400BadRequest, ResponseText.DeleteFailed)) : Ok(new ResponseModel(StatusCodes.Status200OK, "Team members has been deleted successfully"));
+            return !isSuccess ? BadRequest(new ResponseModel(StatusCodes.Status400BadRequest, ResponseText.DeleteFailed)) : Ok(new ResponseModel(StatusCodes.Status200OK, "Team members has been deleted successfully"));
         }
 
         [HttpPost("{id}/{status:bool}")]

@@ -95,7 +95,7 @@ namespace Infrastructure.Services.Contract
         Task<bool> DeleteContactFromGroup(Guid tenantId, GroupContactDetailVM vm);
         Task<bool> GroupMarkActive(Guid tenantId, long workspaceId, long groupId, bool isActive);
         Task<PagedResult<object>> GetAllContact(Guid tenantId, long workspaceId, SearchPage page, string timezone, string dateTimeFormat);
-        Task<PagedResult<object>> GetAllContactWithCustomFiled(Guid tenantId, string ownerId, long workspaceId, SearchPage page, string timezone, string dateTimeFormat);
+        Task<PagedResult<object>> GetAllContactWithCustomField(Guid tenantId, string ownerId, long workspaceId, SearchPage page, string timezone, string dateTimeFormat);
         Task<object?> GetContactById(Guid tenantId, long id, long workspaceId, string timezone, string dateTimeFormat);
         void CheckDuplicateContact(Guid tenantId, long workspaceId, string email, string phoneNumber, long id = 0);
         Task<long> AddContact(Guid tenantId, ContactVM vm);
@@ -187,7 +187,7 @@ namespace Infrastructure.Services.Contract
 
     public interface ICampaignAutomatedService
     {
-        Campaign GetCompaignById(Guid tenantId, long campaignId);
+        Campaign GetCampaignById(Guid tenantId, long campaignId);
         CampaignLiveDto? SendRegularCampaignReminder(Guid tenantId, long campaignId);
         List<CampaignLiveDto> SendAutomatedCampaignReminder(Guid tenantId, long campaignId);
         Task AddBackgroundJobData(List<CampaignReminderBackgroundJob> jobs);

@@ -19,7 +19,7 @@ namespace Infrastructure.Services.Implementation
         private static List<CampaignReminderDto> Reminders(Campaign campaign) =>
             campaign.Reminders.OrderBy(x => x.ReminderDate).Select(x => new CampaignReminderDto { ReminderDate = x.ReminderDate }).ToList();
 
-        public Campaign GetCompaignById(Guid tenantId, long campaignId) => db.Campaigns.First(x => x.TenantId == tenantId && x.Id == campaignId);
+        public Campaign GetCampaignById(Guid tenantId, long campaignId) => db.Campaigns.First(x => x.TenantId == tenantId && x.Id == campaignId);
 
         public CampaignLiveDto? SendRegularCampaignReminder(Guid tenantId, long campaignId)
         {

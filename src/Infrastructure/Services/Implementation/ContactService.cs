@@ -91,7 +91,7 @@ namespace Infrastructure.Services.Implementation
         public Task<PagedResult<object>> GetAllContact(Guid tenantId, long workspaceId, SearchPage page, string timezone, string dateTimeFormat) =>
             Contacts(tenantId, workspaceId, page.SearchTerm).ToPagedAsync(page, x => ToItem(x, timezone, dateTimeFormat));
 
-        public async Task<PagedResult<object>> GetAllContactWithCustomFiled(Guid tenantId, string ownerId, long workspaceId, SearchPage page, string timezone, string dateTimeFormat)
+        public async Task<PagedResult<object>> GetAllContactWithCustomField(Guid tenantId, string ownerId, long workspaceId, SearchPage page, string timezone, string dateTimeFormat)
         {
             var result = await Contacts(tenantId, workspaceId, page.SearchTerm).ToPagedAsync(page, x => x);
             var fields = await db.CustomFields.Where(x => x.UserId == ownerId && x.TargetType == 1 && x.IsActive && x.IsDisplay).OrderBy(x => x.Id).ToListAsync();
