@@ -153,7 +153,7 @@ public class AuthController : BaseController
             if (payload is null)
                 return BadRequest(new ResponseModel(400, "Invalid Google sign-in request"));
 
-            var isEmailExist = await userManager.FindByEmailAsync(payload.Email?.ToString()!);
+            var isEmailExist = await userManager.FindByEmailAsync(payload.Email!);
 
             if (isEmailExist is not null)
             {
@@ -548,15 +548,13 @@ public class AuthController : BaseController
     [NonAction]
     public async Task SendResetPasswordEmail(ApplicationUser user)
     {
-        var click = options.AppBaseUrl + "/auth/login";
-
-        string? urlString = click ?? "";
+        var url = options.AppBaseUrl + "/auth/login";
 
         var parameters = new Dictionary<string, string>
         {
             { "apiUrl", options.AppBaseUrl + "/EmailTemplates" },
             { "userName", user.FirstName + " " + user.LastName },
-            { "href", urlString },
+            { "href", url },
         };
 
         await emailService.SendEmailWithTemplate(new EmailTemplateDataDto(

@@ -85,10 +85,7 @@ namespace API.Controllers
                     }
                     foreach (CampaignReminderDto campaignReminder in data.CampaignReminder)
                     {
-                        // Assuming ReminderDate is an DateTime
-                        DateTime reminderDate = campaignReminder.ReminderDate;
-
-                        DateTime reminderTime = TimeZoneConverter.ConvertToUTC (reminderDate, timezone);
+                        DateTime reminderTime = TimeZoneConverter.ConvertToUTC (campaignReminder.ReminderDate, timezone);
 
                         if (reminderTime >= DateTime.UtcNow)
                         {
@@ -118,7 +115,7 @@ namespace API.Controllers
 
                             addEvent = true;
                             JobResponses.Add (responsedata);
-                        };
+                        }
                     }
                 }
                 catch (Exception)

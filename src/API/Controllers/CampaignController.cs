@@ -246,7 +246,7 @@ public class CampaignController : BaseController
 
         if (data is not null)
         {
-            if (data?.EmailTemplate is not null)
+            if (data.EmailTemplate is not null)
             {
                 // Schedule reminder email for campaign
                 backgroundJobClient.Schedule(
@@ -259,11 +259,10 @@ public class CampaignController : BaseController
                         }),
                     startDateUTC);
             }
-            foreach (var reminderDate in data?.CampaignReminder!)
+            foreach (var reminderDate in data.CampaignReminder)
             {
-                DateTime date = reminderDate.ReminderDate;
-                DateTime isoDate = TimeZoneConverter.ConvertToUTC(date, settings.Timezone);
-                if (isoDate < DateTime.UtcNow) continue;
+                DateTime reminderDateUTC = TimeZoneConverter.ConvertToUTC(reminderDate.ReminderDate, settings.Timezone);
+                if (reminderDateUTC < DateTime.UtcNow) continue;
                 _ = backgroundJobClient.Schedule(
                     () => emailService.SendCampaignEmail(
                         new CampaignEmailDto()
@@ -272,7 +271,7 @@ public class CampaignController : BaseController
                             ReceiverEmails = data.AudienceEmails,
                             Subject = data.EmailSubject,
                         }),
-                    isoDate);
+                    reminderDateUTC);
             }
         }
     }
@@ -286,7 +285,7 @@ public class CampaignController : BaseController
         {
             var settings = await settingService.GetTenantTimezone(tenantId);
             var campBackgroundJobList = new List<CampaignReminderBackgroundJob>();
-            var item = data.Select(x => x.CampaignReminder).FirstOrDefault();
+            var reminderDates = data.Select(x => x.CampaignReminder).FirstOrDefault();
             try
             {
                 foreach (var reminder in data)
@@ -303,13 +302,12 @@ public class CampaignController : BaseController
                         startDateUTC);
 
                     // send regular reminder, when settings passed
-                    if (item is not null)
+                    if (reminderDates is not null)
                     {
-                        foreach (var reminderDate in item)
+                        foreach (var reminderDate in reminderDates)
                         {
-                            DateTime date = reminderDate.ReminderDate;
-                            DateTime isoDate = TimeZoneConverter.ConvertToUTC(date, settings.Timezone);
-                            if (isoDate >= DateTime.UtcNow)
+                            DateTime reminderDateUTC = TimeZoneConverter.ConvertToUTC(reminderDate.ReminderDate, settings.Timezone);
+                            if (reminderDateUTC >= DateTime.UtcNow)
                             {
                                 var jobId = backgroundJobClient.Schedule(
                                  () => emailService.SendCampaignEmail(
@@ -319,7 +317,7 @@ public class CampaignController : BaseController
                                          ReceiverEmails = new() { reminder.AudienceEmail },
                                          Subject = reminder.EmailSubject,
                                      }),
-                                 isoDate);
+                                 reminderDateUTC);
 
                                 var campBgJob = new CampaignReminderBackgroundJob
                                 {
@@ -339,10 +337,7 @@ public class CampaignController : BaseController
             catch (Exception ex)
             {
                 // Log any errors
-                if (ex != null)
-                {
-                    Debug.WriteLine(ex);
-                }
+                Debug.WriteLine(ex);
             }
 
             await campaignAutomatedService.AddBackgroundJobData(campBackgroundJobList);

@@ -12,7 +12,7 @@ using Microsoft.AspNetCore.Mvc;
 namespace API.Controllers
 {
     [Route("api/organization")]
-    [Authorize(Roles = "Admin")]
+    [Authorize(Roles = RolesName.Admin)]
     public class OrganizationController : BaseController
     {
         private readonly ITenantService tenantService;

@@ -94,9 +94,9 @@ namespace API.Controllers
 
                 var oldImageUrl = user.ProfileImageUrl;
                 string path = $"user_profile/{UserId}/{Guid.NewGuid():N}{fileExtension}";
-                dynamic fileRes = await googleCloudStorageService.UploadPublicFileAsync(vm.Photo, path);
+                var fileRes = await googleCloudStorageService.UploadPublicFileAsync(vm.Photo, path);
 
-                user.ProfileImageUrl = (string)fileRes.Url;
+                user.ProfileImageUrl = fileRes.Url;
                 res = await userManager.UpdateAsync(user);
 
                 if ( res.Succeeded && !string.IsNullOrEmpty(oldImageUrl) )

@@ -90,7 +90,7 @@ namespace API.Controllers
             var createUser = await userManager.CreateAsync(user, options.InviteUserPassword ?? "");
             if (createUser.Succeeded && !string.IsNullOrEmpty(role.Name))
             {
-                var res = await userManager.AddToRoleAsync(user, "AdminStaff");
+                var res = await userManager.AddToRoleAsync(user, RolesName.AdminStaff);
                 res = await userManager.AddToRoleAsync(user, role.Name);
                 await settingService.Update(user.Id, settingService.GetDefaultValues());
                 backgroundJobClient.Enqueue(() => SendInviteEmail(user,role.DisplayName ?? string.Empty, UserName));

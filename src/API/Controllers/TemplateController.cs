@@ -1,4 +1,3 @@
-using System.Net;
 using AutoMapper;
 using Infrastructure.Services.Contract;
 using Microsoft.AspNetCore.Authorization;
@@ -54,9 +53,9 @@ public class TemplateController : BaseController
         _TemplateService.CheckDuplicateCategory(TenantId, vm.WorkspaceId, vm.Name);
         var result = await _TemplateService.AddTemplateCategory(TenantId, vm);
         return result <= 0
-            ? BadRequest(new ResponseModel((int)HttpStatusCode.BadRequest,
+            ? BadRequest(new ResponseModel(StatusCodes.Status400BadRequest,
                 new ErrorModel<string>(ResponseText.SomethingGoesWrong)))
-            : Ok(new ResponseModel((int)HttpStatusCode.OK,
+            : Ok(new ResponseModel(StatusCodes.Status200OK,
                 "Template Category has been added successfully"));
     }
 
@@ -66,9 +65,9 @@ public class TemplateController : BaseController
         _TemplateService.CheckDuplicateCategory(TenantId, vm.WorkspaceId, vm.Name, id);
         var result = await _TemplateService.UpdateTemplateCategory(TenantId, id, vm);
         return !result
-            ? BadRequest(new ResponseModel((int)HttpStatusCode.BadRequest,
+            ? BadRequest(new ResponseModel(StatusCodes.Status400BadRequest,
                 new ErrorModel<string>(ResponseText.SomethingGoesWrong)))
-            : Ok(new ResponseModel((int)HttpStatusCode.OK,
+            : Ok(new ResponseModel(StatusCodes.Status200OK,
                 "Template Category has been updated successfully"));
     }
 
@@ -77,9 +76,9 @@ public class TemplateController : BaseController
     {
         var result = await _TemplateService.DeleteTemplateCategory(TenantId, workspaceId, id);
         return !result
-            ? BadRequest(new ResponseModel((int)HttpStatusCode.BadRequest,
+            ? BadRequest(new ResponseModel(StatusCodes.Status400BadRequest,
                 new ErrorModel<string>(ResponseText.SomethingGoesWrong)))
-            : Ok(new ResponseModel((int)HttpStatusCode.OK,
+            : Ok(new ResponseModel(StatusCodes.Status200OK,
                 "Template Category has been delete successfully"));
     }
 
@@ -90,9 +89,9 @@ public class TemplateController : BaseController
         var result = await _TemplateService.MakeActiveCategory(TenantId, workspaceId, id, active);
         var isActive = active ? "active" : "deactivate";
         return !result
-            ? BadRequest(new ResponseModel((int)HttpStatusCode.BadRequest,
+            ? BadRequest(new ResponseModel(StatusCodes.Status400BadRequest,
                 new ErrorModel<string>(ResponseText.SomethingGoesWrong)))
-            : Ok(new ResponseModel((int)HttpStatusCode.OK,
+            : Ok(new ResponseModel(StatusCodes.Status200OK,
                 $"Template Category has been {isActive} successfully"));
     }
 
@@ -141,9 +140,9 @@ public class TemplateController : BaseController
     {
         var result = await _TemplateService.AddTemplate(TenantId, vm);
         return result <= 0
-            ? BadRequest(new ResponseModel((int)HttpStatusCode.BadRequest,
+            ? BadRequest(new ResponseModel(StatusCodes.Status400BadRequest,
                 new ErrorModel<string>(ResponseText.SomethingGoesWrong)))
-            : Ok(new ResponseModel((int)HttpStatusCode.OK,
+            : Ok(new ResponseModel(StatusCodes.Status200OK,
                 "Template has been added successfully"));
     }
 
@@ -152,9 +151,9 @@ public class TemplateController : BaseController
     {
         var result = await _TemplateService.UpdateTemplate(TenantId, id, vm);
         return !result
-            ? BadRequest(new ResponseModel((int)HttpStatusCode.BadRequest,
+            ? BadRequest(new ResponseModel(StatusCodes.Status400BadRequest,
                 new ErrorModel<string>(ResponseText.SomethingGoesWrong)))
-            : Ok(new ResponseModel((int)HttpStatusCode.OK,
+            : Ok(new ResponseModel(StatusCodes.Status200OK,
                 "Template has been updated successfully"));
     }
 
@@ -163,9 +162,9 @@ public class TemplateController : BaseController
     {
         var result = await _TemplateService.DeleteTemplate(TenantId, workspaceId, id);
         return !result
-            ? BadRequest(new ResponseModel((int)HttpStatusCode.BadRequest,
+            ? BadRequest(new ResponseModel(StatusCodes.Status400BadRequest,
                 new ErrorModel<string>(ResponseText.SomethingGoesWrong)))
-            : Ok(new ResponseModel((int)HttpStatusCode.OK,
+            : Ok(new ResponseModel(StatusCodes.Status200OK,
                 "Template has been deleted successfully"));
     }
 
@@ -175,9 +174,9 @@ public class TemplateController : BaseController
         var result = await _TemplateService.MarkTemplateActive(TenantId, id, active);
         var isActive = active ? "active" : "deactivate";
         return !result
-            ? BadRequest(new ResponseModel((int)HttpStatusCode.BadRequest,
+            ? BadRequest(new ResponseModel(StatusCodes.Status400BadRequest,
                 new ErrorModel<string>(ResponseText.SomethingGoesWrong)))
-            : Ok(new ResponseModel((int)HttpStatusCode.OK,
+            : Ok(new ResponseModel(StatusCodes.Status200OK,
                 $"Template has been {isActive} successfully"));
     }
 }

@@ -9,7 +9,6 @@ using Models;
 using Infrastructure.Services.Contract;
 using Infrastructure.Services.Implementation;
 using Shared.Constant;
-using System.Net;
 using Microsoft.AspNetCore.Authorization;
 
 
@@ -61,9 +60,9 @@ public class WorkFlowController : BaseController
         _WorkFlowService.CheckDuplicate(TenantId, vm.WorkspaceId, vm.Name);
         var result = await _WorkFlowService.AddWorkflow(TenantId, UserId, vm);
         return result <= 0
-            ? BadRequest(new ResponseModel((int)HttpStatusCode.BadRequest,
+            ? BadRequest(new ResponseModel(StatusCodes.Status400BadRequest,
                 new ErrorModel<string>(ResponseText.SomethingGoesWrong)))
-            : Ok(new ResponseModel((int)HttpStatusCode.OK,
+            : Ok(new ResponseModel(StatusCodes.Status200OK,
                 "WorkFlow has been added successfully"));
     }
 
@@ -73,9 +72,9 @@ public class WorkFlowController : BaseController
         _WorkFlowService.CheckDuplicate(TenantId, vm.WorkspaceId, vm.Name, id);
         var result = await _WorkFlowService.UpdateWorkFlow(TenantId, UserId, id, vm);
         return !result
-            ? BadRequest(new ResponseModel((int)HttpStatusCode.BadRequest,
+            ? BadRequest(new ResponseModel(StatusCodes.Status400BadRequest,
                 new ErrorModel<string>(ResponseText.SomethingGoesWrong)))
-            : Ok(new ResponseModel((int)HttpStatusCode.OK,
+            : Ok(new ResponseModel(StatusCodes.Status200OK,
                 "WorkFlow has been updated successfully"));
     }
 
@@ -84,9 +83,9 @@ public class WorkFlowController : BaseController
     {
         var result = await _WorkFlowService.DeleteWorkFlow(TenantId, workspaceId, id);
         return !result
-            ? BadRequest(new ResponseModel((int)HttpStatusCode.BadRequest,
+            ? BadRequest(new ResponseModel(StatusCodes.Status400BadRequest,
                 new ErrorModel<string>(ResponseText.SomethingGoesWrong)))
-            : Ok(new ResponseModel((int)HttpStatusCode.OK,
+            : Ok(new ResponseModel(StatusCodes.Status200OK,
                 "WorkFlow has been deleted successfully"));
     }
 

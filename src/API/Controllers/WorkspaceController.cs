@@ -60,11 +60,9 @@ namespace API.Controllers
         [HttpPost("")]
         public async Task<object> Add([FromBody] WorkspaceVM vm)
         {
-            long id = 0;
-            string code = string.Empty;
             workspaceService.CheckByEmail(vm.Email, TenantId);
 
-            (id, code) = await workspaceService.Add(TenantId, UserId, vm);
+            var (id, code) = await workspaceService.Add(TenantId, UserId, vm);
             if (id > 0)
             {
                 _ = backgroundJobClient.Enqueue(() => SendEmailConfirmation(vm.Name, vm.Email, code));
@@ -126,19 +124,16 @@ namespace API.Controllers
         [HttpPost("{workspaceId:long}/add/members")]
         public async Task<object> AddMembers([FromRoute] long workspaceId, WorkspaceMemberVM vm)
         {
-
-            Models.Db.Workspaces.Workspace workspace;
             try
             {
                 if (vm.MembersId.Length == 0)
                 {
                     return BadRequest(new ResponseModel(400, "Select at least one member to add to the workspace."));
                 }
-                var (res, tempWorkspace, workspaceUsers) = await workspaceService.AddMembers(vm.MembersId, workspaceId, TenantId);
-                workspace = tempWorkspace;
-                foreach (var item in workspaceUsers)
+                var (res, workspace, workspaceUsers) = await workspaceService.AddMembers(vm.MembersId, workspaceId, TenantId);
+                foreach (var memberId in workspaceUsers)
                 {
-                    var user = await userManager.FindByIdAsync(item);
+                    var user = await userManager.FindByIdAsync(memberId);
                     if (user != null)
                     {
                         _ = backgroundJobClient.Enqueue(() => SendWorkspaceAddMemberEmail(workspace.Name, user));
@@ -154,22 +149,19 @@ namespace API.Controllers
         [HttpDelete("{workspaceId:long}/remove/{memberId}")]
         public async Task<object> RemoveMembers([FromRoute] long workspaceId, [FromRoute] string memberId)
         {
-            Models.Db.Workspaces.Workspace workspace;
-            UserDto userDto;
             try
             {
                 if (string.IsNullOrEmpty(memberId))
                 {
                     return BadRequest(new ResponseModel(400, "Select at least one member to remove to the workspace."));
                 }
-                var (res, tempWorkspace, workspaceUserId) = await workspaceService.RemoveMembers(memberId, workspaceId, TenantId);
-                workspace = tempWorkspace;
+                var (res, workspace, workspaceUserId) = await workspaceService.RemoveMembers(memberId, workspaceId, TenantId);
                 if (res)
                 {
                     var user = await userManager.FindByIdAsync(workspaceUserId);
                     if (user != null)
                     {
-                        userDto = mapper.Map<UserDto>(user);
+                        var userDto = mapper.Map<UserDto>(user);
                         _ = backgroundJobClient.Enqueue(() => SendWorkspaceRemoveMemberEmail(workspace.Name, userDto));
                     }
                 }
