@@ -62,7 +62,6 @@ namespace API.Controllers
                 var timezoneData = await settingService.GetTenantTimezone (data.CampaignResponse.TenantId);
 
                 var timezone = timezoneData.Timezone;
-                bool addEvent = false;
 
                 // If after feedback, reminder email is enabled for those participant
                 // then it sends email to those participant after feedback
@@ -113,7 +112,6 @@ namespace API.Controllers
                                 NodeId = data.CampaignResponse.NodeId
                             };
 
-                            addEvent = true;
                             JobResponses.Add (responsedata);
                         }
                     }
@@ -121,7 +119,7 @@ namespace API.Controllers
                 catch (Exception)
                 {
                 }
-                if (addEvent)
+                if (JobResponses.Count > 0)
                 {
                     // save job ids in database
                     await campaignAutomatedService.AddBackgroundJobData (JobResponses);

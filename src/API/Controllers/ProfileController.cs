@@ -77,10 +77,8 @@ namespace API.Controllers
                 return BadRequest(new ResponseModel(400, new { message = "Profile image is required" }));
             }
             string fileExtension = Path.GetExtension(vm.Photo.FileName).ToLower();
-            if (vm.Photo != null) {
-                if (!Shared.Constant.AllowedFileExtensions.ImageExtensions.Contains(fileExtension)) {
-                    return BadRequest(new ResponseModel(400, "Only image file extension is allowed " + string.Join(",", Shared.Constant.AllowedFileExtensions.ImageExtensions)));
-                }
+            if (!Shared.Constant.AllowedFileExtensions.ImageExtensions.Contains(fileExtension)) {
+                return BadRequest(new ResponseModel(400, "Only image file extension is allowed " + string.Join(",", Shared.Constant.AllowedFileExtensions.ImageExtensions)));
             }
             IdentityResult res = new IdentityResult();
             try
